@@ -331,7 +331,7 @@ namespace com.Drabelix.ZoomFI.App
             _currentDurationLabel.Text = duration;
         }
 
-        public void OnMediaLoaded(Android.Provider.MediaType mediaType)
+        public void OnMediaLoaded(MediaType mediaType)
         {
         }
 
@@ -359,7 +359,7 @@ namespace com.Drabelix.ZoomFI.App
             var bookmarkListActivity = new Intent(this, typeof(BookmarksActivity));
             // The child items and the root are passed as JSON. The root is kept so that deleting
             // in the child removes the whole post.
-            List<Bookmark> multipleBookmarks = LocalUtils.GetMultipleBookmarks(bookmark, includeVideo: true);
+            List<Bookmark> multipleBookmarks = LocalUtils.GetMultipleBookmarks(bookmark, isBookmarked: true);
             bookmarkListActivity.PutExtra(IsMultipleBookmarkListParameter, true);
             bookmarkListActivity.PutExtra(IsNewInstance, true);
             bookmarkListActivity.PutExtra(RootBookmark, JsonConvert.SerializeObject(bookmark));

@@ -135,7 +135,7 @@ namespace com.Drabelix.ZoomFI.App
         void RefreshButtonsLocation()
         {
             RelativeLayout.LayoutParams buttonsParams;
-            if (Resources.Configuration.Orientation == Orientation.Landscape)
+            if (Resources.Configuration.Orientation == Android.Content.Res.Orientation.Landscape)
             {
                 buttonsParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.MatchParent);
                 buttonsParams.AddRule(LayoutRules.AlignParentEnd);

@@ -162,14 +162,14 @@ namespace com.Drabelix.ZoomFI.App
 			_rotateLeftButton.Click += (s, e) =>
 			{
 				var zoomView = GetViewByPosition(_viewPager.CurrentItem);
-				var photoView = zoomView.FindViewById<PhotoView>(Resource.Id.image);
+				var photoView = zoomView.FindViewById<PhotoView>(Resource.Id.image_view);
 				_zoomPagerAdapter.RotateLeft(photoView);
 			};
 			_rotateRightButton = FindViewById<ImageButton>(Resource.Id.rotateRightButton);
 			_rotateRightButton.Click += (s, e) =>
 			{
 				var zoomView = GetViewByPosition(_viewPager.CurrentItem);
-				var photoView = zoomView.FindViewById<PhotoView>(Resource.Id.image);
+				var photoView = zoomView.FindViewById<PhotoView>(Resource.Id.image_view);
 				_zoomPagerAdapter.RotateRight(photoView);
 			};
 			_downloadCompletedBroadcastReceiver = new DownloadCompletedBroadcastReceiver();
@@ -328,7 +328,7 @@ namespace com.Drabelix.ZoomFI.App
 
 		private LinearLayout GetLoadingView()
 		{
-			return GetViewByPosition(_viewPager.CurrentItem).FindViewById<LinearLayout>(Resource.Id.loadingLayout);
+			return GetViewByPosition(_viewPager.CurrentItem).FindViewById<LinearLayout>(Resource.Id.ItemLoadingView);
 		}
 
 		private void UpdatePositionInCollectionView(int position)
