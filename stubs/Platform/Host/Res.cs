@@ -107,7 +107,8 @@ namespace Host
             var view = (View)(type.GetConstructor(new[] { typeof(Context) }) != null
                 ? Activator.CreateInstance(type, context)
                 : Activator.CreateInstance(type, context, null));
-            view.Id = Id((string)element.Attribute(A + "id"));
+            var id = Id((string)element.Attribute(A + "id"));
+            view.Id = id == 0 ? -1 : id;
             view.LayoutParameters = parent is Android.Widget.RelativeLayout ? new Android.Widget.RelativeLayout.LayoutParams(-1, -2)
                 : parent is Android.Widget.LinearLayout ? new Android.Widget.LinearLayout.LayoutParams(-1, -2)
                 : new ViewGroup.LayoutParams(-1, -2);
