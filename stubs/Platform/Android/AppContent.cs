@@ -383,7 +383,8 @@ namespace Android.App
         public void StartForeground(int id, Notification notification)
         {
             ForegroundId = id;
-            Device.Run(() => Device.Notifications[id] = notification);
+            // Android stops the app when a foreground service's notification has no channel (API 26 on).
+            Device.Run(() => { if (!Device.Notify(id, notification)) throw new Java.Lang.RuntimeException("Bad notification for startForeground: invalid channel for service notification"); });
         }
 
         public void StopForeground(bool removeNotification)

@@ -79,7 +79,7 @@ namespace Android.Support.V4.App
     public class NotificationManagerCompat : Java.Lang.Object
     {
         public static NotificationManagerCompat From(Context context) => new NotificationManagerCompat();
-        public void Notify(int id, Notification notification) => Device.Run(() => Device.Notifications[id] = notification);
+        public void Notify(int id, Notification notification) => Device.Run(() => Device.Notify(id, notification));
     }
 }
 

@@ -302,6 +302,14 @@ namespace Host
         {
             lock (Toasts) Toasts.Add(text);
         }
+
+        /// <summary>Shows a notification as NotificationManager does: from API 26 (O) on, not when its channel was never created.</summary>
+        public static bool Notify(int id, Notification notification)
+        {
+            if (SdkInt >= 26 && !Channels.ContainsKey(notification.ChannelId ?? "")) return false;
+            Notifications[id] = notification;
+            return true;
+        }
     }
 
     /// <summary>The device's own permission dialog.</summary>

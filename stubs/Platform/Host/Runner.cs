@@ -184,7 +184,7 @@ namespace Host
                 lock (Device.Toasts) foreach (var toast in Device.Toasts.Skip(_toastsShown)) text.AppendLine($"toast: \"{toast}\"");
                 _toastsShown = Device.Toasts.Count;
                 foreach (var notification in Device.Notifications)
-                    text.AppendLine($"notification {notification.Key} [{notification.Value.SmallIcon}] channel {notification.Value.ChannelId}: \"{notification.Value.ContentText}\"" + (notification.Value.ContentIntent != null ? " opens " + notification.Value.ContentIntent.Intent.Component?.Name : ""));
+                    text.AppendLine($"notification {notification.Key} [{notification.Value.SmallIcon}] channel {notification.Value.ChannelId}" + (Device.Channels.TryGetValue(notification.Value.ChannelId ?? "", out var channel) ? $" \"{channel.Name}\" {channel.Importance}" : "") + $": \"{notification.Value.ContentText}\"" + (notification.Value.ContentIntent != null ? " opens " + notification.Value.ContentIntent.Intent.Component?.Name : ""));
                 lock (Device.SentIntents) foreach (var intent in Device.SentIntents.Skip(_intentsShown)) text.AppendLine("sent to another app: " + intent);
                 _intentsShown = Device.SentIntents.Count;
                 lock (Device.Crashes) foreach (var crash in Device.Crashes.Skip(_crashesShown)) text.AppendLine("CRASH " + crash);
