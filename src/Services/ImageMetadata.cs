@@ -144,8 +144,7 @@ public class ImageMetadata
     }
 
     /// <summary>
-    /// VideoUrl is cleared but SecureVideoUrl, video type and sizes are not, so IsVideo can stay
-    /// true after Clear.
+    /// Video type and sizes are not cleared; IsVideo is false after Clear.
     /// </summary>
     public void Clear()
     {
@@ -158,6 +157,8 @@ public class ImageMetadata
         Description = string.Empty;
         ContentType = string.Empty;
         VideoUrl = string.Empty;
+        SecureVideoUrl = string.Empty;
+        MediaCollection.Clear();
     }
 
     public ImageMetadata[] NewArray(int size) => new ImageMetadata[size];
