@@ -313,7 +313,7 @@ namespace Android.App
             }
         }
 
-        internal void PerformCreate(Bundle state) => OnCreate(state);
+        internal virtual void PerformCreate(Bundle state) => OnCreate(state);
         internal void PerformResume() { if (!Resumed && !IsFinishing) { Resumed = true; OnResume(); } }
         internal void PerformPause() { if (Resumed) { Resumed = false; OnPause(); } }
         internal void PerformDestroy() { IsFinishing = true; OnDestroy(); }

@@ -22,6 +22,23 @@ namespace Android.Support.V4.App
             base.OnResume();
             foreach (var fragment in Fragments.ToList()) fragment.OnResume();
         }
+
+        /// <summary>As Android does, the added fragments go into the saved state and are made again after OnCreate of a recreated activity.</summary>
+        protected override void OnSaveInstanceState(Bundle outState)
+        {
+            base.OnSaveInstanceState(outState);
+            outState.PutString("android:support:fragments", string.Join(";", Fragments.Select(f => f.ContainerId + " " + f.GetType().AssemblyQualifiedName)));
+        }
+
+        internal override void PerformCreate(Bundle state)
+        {
+            base.PerformCreate(state);
+            foreach (var saved in (state?.GetString("android:support:fragments") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var parts = saved.Split(' ', 2);
+                SupportFragmentManager.BeginTransaction().Add(int.Parse(parts[0]), (Fragment)Activator.CreateInstance(Type.GetType(parts[1]))).Commit();
+            }
+        }
     }
 
     public class FragmentManager : Java.Lang.Object
@@ -44,6 +61,7 @@ namespace Android.Support.V4.App
             foreach (var (container, fragment) in _adds)
             {
                 fragment.Activity = _activity;
+                fragment.ContainerId = container;
                 _activity.Fragments.Add(fragment);
                 var view = fragment.PerformCreateView();
                 if (view != null) _activity.FindViewById<ViewGroup>(container)?.AddView(view);
@@ -55,6 +73,7 @@ namespace Android.Support.V4.App
     public class Fragment : Java.Lang.Object
     {
         public FragmentActivity Activity { get; internal set; }
+        internal int ContainerId;
         public LayoutInflater LayoutInflater => new LayoutInflater(Activity);
         internal virtual Android.Views.View PerformCreateView() => null;
         public virtual void OnResume() { }

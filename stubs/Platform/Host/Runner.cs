@@ -107,7 +107,8 @@ namespace Host
             if (!view.Enabled) return;
             if (longTap) { view.PerformLongClick(); return; }
             if (view is CompoundButton button) button.Checked = !button.Checked;
-            view.PerformClick();
+            // As Android's touch dispatch: a view that takes no clicks (no listener, not a button) leaves the touch to its parent.
+            if (!view.PerformClick() && !(view is Button) && !(view is ImageButton) && view.Parent != null) Tap(view.Parent, false);
         }
 
         static void Type(string id, string text)
