@@ -419,7 +419,7 @@ namespace com.Drabelix.ZoomFI.App
         {
             // Stops the video on the page being left before _pageIndex moves, then shows the first
             // frame of the new page's video.
-            _bookmarks[_pageIndex]?.VideoViewPlayer?.Stop();
+            _bookmarks.ElementAtOrDefault(_pageIndex)?.VideoViewPlayer?.Stop();
             _pageIndex = position;
             _bookmarks[position]?.VideoViewPlayer?.DisplayFirstFrame();
         }

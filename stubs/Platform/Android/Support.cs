@@ -111,10 +111,11 @@ namespace Android.Support.V4.View
         int _current;
         readonly Dictionary<int, Java.Lang.Object> _pages = new Dictionary<int, Java.Lang.Object>();
         readonly List<IOnPageChangeListener> _listeners = new List<IOnPageChangeListener>();
+        bool _firstLayout = true, _layoutPending;
 
         protected ViewPager(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
-        public ViewPager(Context context) : base(context) { }
-        public ViewPager(Context context, Android.Util.IAttributeSet attrs) : base(context) { }
+        public ViewPager(Context context) : base(context) { RequestLayout(); }
+        public ViewPager(Context context, Android.Util.IAttributeSet attrs) : base(context) { RequestLayout(); }
 
         public event EventHandler<PageScrolledEventArgs> PageScrolled;
 
@@ -130,7 +131,11 @@ namespace Android.Support.V4.View
                 _pages.Clear();
                 _adapter = value;
                 _current = 0;
-                Populate();
+                if (value == null) return;
+                var wasFirstLayout = _firstLayout;
+                _firstLayout = true;
+                if (!wasFirstLayout) Populate();
+                RequestLayout();
             }
         }
 
@@ -146,7 +151,8 @@ namespace Android.Support.V4.View
             item = Math.Max(0, Math.Min(item, _adapter.Count - 1));
             if (item == _current) return;
             _current = item;
-            Populate();
+            if (_firstLayout) RequestLayout();
+            else Populate();
             foreach (var listener in _listeners.ToList()) listener.OnPageSelected(item);
         }
 
@@ -155,11 +161,27 @@ namespace Android.Support.V4.View
         /// <summary>The view of the current page.</summary>
         public Android.Views.View CurrentPage => _pages.TryGetValue(_current, out var page) ? Children.FirstOrDefault(c => _adapter.IsViewFromObject(c, page)) : null;
 
-        /// <summary>Keeps the current page and its neighbours, then lays out (raising PageScrolled) on the UI thread.</summary>
+        /// <summary>
+        /// As on Android, pages are made at the pager's first layout, after its activity is shown
+        /// and after an adapter is set; until then an adapter or current item is only kept.
+        /// </summary>
+        void RequestLayout()
+        {
+            if (_layoutPending) return;
+            _layoutPending = true;
+            Device.Post(() =>
+            {
+                _layoutPending = false;
+                _firstLayout = false;
+                Populate();
+            });
+        }
+
+        /// <summary>Keeps the current page (made first) and its neighbours, then lays out (raising PageScrolled) on the UI thread.</summary>
         void Populate()
         {
             if (_adapter == null) return;
-            var wanted = new[] { _current - 1, _current, _current + 1 }.Where(p => p >= 0 && p < _adapter.Count).ToList();
+            var wanted = new[] { _current, _current - 1, _current + 1 }.Where(p => p >= 0 && p < _adapter.Count).ToList();
             foreach (var page in _pages.Where(p => !wanted.Contains(p.Key)).ToList())
             {
                 _adapter.DestroyItem(this, page.Key, page.Value);
@@ -169,7 +191,7 @@ namespace Android.Support.V4.View
                 _pages[position] = _adapter.InstantiateItem(this, position);
             Device.Post(() =>
             {
-                if (_adapter == null) return;
+                if (_adapter == null || _pages.Count == 0) return;
                 PageScrolled?.Invoke(this, new PageScrolledEventArgs(_current, 0, 0));
                 foreach (var listener in _listeners.ToList()) listener.OnPageScrolled(_current, 0, 0);
             });
