@@ -13,7 +13,8 @@ namespace com.Drabelix.ZoomFI.App
         public string MediaUrl { get; set; }
         public string MediaThumbnailUrl { get; set; }
         public string MediaVideoUrl { get; set; }
-        public DateTime BookmarkTime { get; }
+        [Newtonsoft.Json.JsonProperty]
+        public DateTime BookmarkTime { get; private set; }
 
         public Bookmark(ImageMetadata imageMetadata, string mediaUrl = null, string mediaThumbnailUrl = null, string mediaVideoUrl = null)
         {
