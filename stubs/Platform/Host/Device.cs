@@ -112,6 +112,7 @@ namespace Host
                 Activities.Clear(); Dialogs.Clear(); Toasts.Clear(); SentIntents.Clear(); Crashes.Clear();
                 Notifications.Clear(); Channels.Clear(); Services.Clear(); Receivers.Clear();
                 Clipboard = new ClipboardManager(); Prompt = null; Popup = null; Landscape = false;
+                Runner._toastsShown = Runner._intentsShown = Runner._crashesShown = 0;
                 Volumes.Clear(); Volumes[Android.Media.Stream.Music] = 7;
                 Prefs.Reload();
             }, null);

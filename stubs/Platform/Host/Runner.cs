@@ -19,7 +19,7 @@ namespace Host
 {
     public static class Runner
     {
-        static int _toastsShown, _intentsShown, _crashesShown;
+        internal static int _toastsShown, _intentsShown, _crashesShown;
 
         /// <summary>Runs one command, waits until the app is idle, and returns the screen print.</summary>
         public static string Execute(string line)
