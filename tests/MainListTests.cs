@@ -146,10 +146,9 @@ namespace Tests
         public void WithoutBookmarksJsonTheLegacyDatabaseRowsAreImported()
         {
             Installed();
-            SqliteConnection.ClearAllPools();
             var databases = Directory.CreateDirectory(Path.Combine(Device.DataDir, "databases")).FullName;
             var old = Directory.CreateDirectory(App("old")).FullName;
-            using (var db = new SqliteConnection("Data Source=" + Path.Combine(databases, "FavouritesDB")))
+            using (var db = new SqliteConnection("Data Source=" + Path.Combine(databases, "FavouritesDB") + ";Pooling=False"))
             {
                 db.Open();
                 new SqliteCommand("CREATE TABLE Favourites (IMAGE_METADATA_JSON TEXT, MEDIA_URL TEXT, THUMBNAIL_MEDIA_URL TEXT)", db).ExecuteNonQuery();

@@ -191,8 +191,8 @@ namespace Android.Content.PM
 
         public PackageInfo GetPackageInfo(string package, PackageInfoFlags flags)
         {
-            if (package == Host.Manifest.Package) return new PackageInfo { PackageName = package, VersionName = Host.Manifest.VersionName, VersionCode = Host.Manifest.VersionCode };
-            if (Packages.IsInstalled(package)) return new PackageInfo { PackageName = package, VersionName = "1.0", VersionCode = 1 };
+            if (package == Host.Manifest.Package) return new PackageInfo { VersionName = Host.Manifest.VersionName, VersionCode = Host.Manifest.VersionCode };
+            if (Packages.IsInstalled(package)) return new PackageInfo { VersionName = "1.0", VersionCode = 1 };
             throw new NameNotFoundException(package);
         }
 
@@ -204,7 +204,6 @@ namespace Android.Content.PM
 
     public class PackageInfo : Java.Lang.Object
     {
-        public string PackageName { get; set; }
         public string VersionName { get; set; }
         public int VersionCode { get; set; }
     }
@@ -408,7 +407,6 @@ namespace Android.App
         public readonly Dictionary<string, (string Text, EventHandler<DialogClickEventArgs> Handler)> Buttons = new Dictionary<string, (string, EventHandler<DialogClickEventArgs>)>();
 
         public Window Window { get; } = new Window();
-        public bool IsShowing => Device.Dialogs.Contains(this);
 
         public void Show()
         {

@@ -90,7 +90,6 @@ namespace Android.Net
         readonly string _text;
         Uri(string text) { _text = text; }
         public static Uri Parse(string text) => new Uri(text);
-        public string Scheme => _text.Contains(':') ? _text.Substring(0, _text.IndexOf(':')) : null;
         public string Path => System.Uri.TryCreate(_text, UriKind.Absolute, out var uri) ? System.Uri.UnescapeDataString(uri.AbsolutePath) : _text;
         public override string ToString() => _text;
     }
@@ -159,9 +158,8 @@ namespace Android.Graphics.Drawables
 {
     public abstract class Drawable : Java.Lang.Object
     {
-        public Color? ColorFilter;
-        public void SetColorFilter(Color color, PorterDuff.Mode mode) { ColorFilter = color; }
-        public void ClearColorFilter() { ColorFilter = null; }
+        public void SetColorFilter(Color color, PorterDuff.Mode mode) { }
+        public void ClearColorFilter() { }
     }
 
     public class ColorDrawable : Drawable
@@ -256,7 +254,7 @@ namespace Android.Database.Sqlite
 
         public Android.Database.ICursor RawQuery(string sql, string[] selectionArgs)
         {
-            using var connection = new SqliteConnection("Data Source=" + _path);
+            using var connection = new SqliteConnection("Data Source=" + _path + ";Pooling=False");
             connection.Open();
             using var command = connection.CreateCommand();
             command.CommandText = sql;

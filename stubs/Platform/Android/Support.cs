@@ -118,7 +118,7 @@ namespace Android.Support.V4.Content
 
     public static class ContextCompat
     {
-        public static int GetColor(Context context, int id) => unchecked((int)0xff000000) | (id & 0xffffff);
+        public static int GetColor(Context context, int id) => Res.GetColor(id);
     }
 }
 
@@ -315,8 +315,7 @@ namespace Android.Support.V7.App
 
     public class ActionBar : Java.Lang.Object
     {
-        public bool HomeAsUp;
-        public void SetDisplayHomeAsUpEnabled(bool enabled) { HomeAsUp = enabled; }
+        public void SetDisplayHomeAsUpEnabled(bool enabled) { }
     }
 
     /// <summary>The toolbar's navigation button opens the drawer.</summary>
@@ -391,9 +390,7 @@ namespace Android.Support.V7.Widget
         public RecyclerView(Context context) : base(context) { }
 
         public Adapter CurrentAdapter { get; private set; }
-        public LayoutManager CurrentLayoutManager { get; private set; }
-
-        public void SetLayoutManager(LayoutManager layout) { CurrentLayoutManager = layout; }
+        public void SetLayoutManager(LayoutManager layout) { }
 
         public void SetAdapter(Adapter adapter)
         {
@@ -445,8 +442,7 @@ namespace Android.Support.V7.Widget
 
     public class GridLayoutManager : LinearLayoutManager
     {
-        public GridLayoutManager(Context context, int spanCount) : base(context) { SpanCount = spanCount; }
-        public int SpanCount { get; }
+        public GridLayoutManager(Context context, int spanCount) : base(context) { }
     }
 
     public class PopupMenu : Java.Lang.Object

@@ -32,7 +32,6 @@ namespace Android.Views
         public bool Enabled { get; set; } = true;
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
         public int[] Padding = new int[4];
-        public string Background;
 
         public event EventHandler Click;
         public event EventHandler<LongClickEventArgs> LongClick;
@@ -62,7 +61,7 @@ namespace Android.Views
 
         public void SetPadding(int left, int top, int right, int bottom) { Padding = new[] { left, top, right, bottom }; }
         public void SetPaddingRelative(int start, int top, int end, int bottom) => SetPadding(start, top, end, bottom);
-        public void SetBackgroundResource(int resId) { Background = Res.Name(resId); }
+        public void SetBackgroundResource(int resId) { }
 
         public class LongClickEventArgs : EventArgs
         {
@@ -122,10 +121,8 @@ namespace Android.Views
 
     public class Window : Java.Lang.Object
     {
-        public WindowManagerFlags Flags;
-        public Drawable Background;
-        public void SetFlags(WindowManagerFlags flags, WindowManagerFlags mask) { Flags = (Flags & ~mask) | (flags & mask); }
-        public void SetBackgroundDrawable(Drawable drawable) { Background = drawable; }
+        public void SetFlags(WindowManagerFlags flags, WindowManagerFlags mask) { }
+        public void SetBackgroundDrawable(Drawable drawable) { }
     }
 
     public class LayoutInflater : Java.Lang.Object
@@ -159,7 +156,6 @@ namespace Android.Views
                 target.Items.Add(new Host.MenuItem
                 {
                     ItemId = Res.Id((string)item.Attribute(Res.A + "id")),
-                    Title = Res.Text((string)item.Attribute(Res.A + "title")),
                     Visible = (string)item.Attribute(Res.A + "visible") != "false",
                     ActionView = actionView == null ? null : new Android.Support.V7.Widget.SearchView(_context)
                 });
@@ -199,7 +195,6 @@ namespace Host
     public sealed class MenuItem : Java.Lang.Object, IMenuItem
     {
         public int ItemId { get; set; }
-        public string Title;
         public string TitleCondensed;
         public bool Visible = true;
         public bool Expanded;
@@ -233,8 +228,6 @@ namespace Android.Widget
         public TextView(Context context, Android.Util.IAttributeSet attrs) : base(context) { }
 
         public string Text { get; set; } = "";
-        public string Hint;
-        public Color? TextColor;
         public Android.Text.Method.ITransformationMethod TransformationMethod { get; set; }
 
         public Java.Lang.ICharSequence TextFormatted
@@ -244,7 +237,7 @@ namespace Android.Widget
         }
 
         public void SetText(int resId) { Text = Res.GetString(resId); }
-        public void SetTextColor(Color color) { TextColor = color; }
+        public void SetTextColor(Color color) { }
     }
 
     public class Button : TextView

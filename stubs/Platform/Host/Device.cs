@@ -85,7 +85,7 @@ namespace Host
 
         public static string ExternalStorage => Path.Combine(Root, "sdcard");
         public static string DataDir => Path.Combine(Root, "data");
-        public static string ResDir => Path.Combine(AppContext == null ? AppDomain.CurrentDomain.BaseDirectory : AppDomain.CurrentDomain.BaseDirectory, "Resources");
+        public static string ResDir => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources");
 
         /// <summary>Starts the device on a storage root, with the app's assembly loaded.</summary>
         public static void Start(string root, Assembly app, int sdk = 28, string manufacturer = "Google", SiteProxy network = null)

@@ -20,11 +20,12 @@ namespace Host
         static readonly Dictionary<(string Kind, string Name), int> Ids = new Dictionary<(string, string), int>();
         static readonly Dictionary<int, (string Kind, string Name)> Names = new Dictionary<int, (string, string)>();
         static readonly Dictionary<string, string> Strings = new Dictionary<string, string>();
+        static readonly Dictionary<string, string> Colors = new Dictionary<string, string>();
         static readonly Dictionary<string, string> FrameworkStrings = new Dictionary<string, string> { ["Ok"] = "OK", ["Cancel"] = "Cancel", ["Yes"] = "Yes", ["No"] = "No" };
 
         public static void Load()
         {
-            Ids.Clear(); Names.Clear(); Strings.Clear();
+            Ids.Clear(); Names.Clear(); Strings.Clear(); Colors.Clear();
             var resource = Device.App.GetTypes().First(t => t.Name == "Resource" && t.GetNestedType("Id") != null);
             Add(resource, "");
             Add(typeof(Android.Resource), "android:");
@@ -32,6 +33,8 @@ namespace Host
             {
                 foreach (var item in XElement.Load(file).Elements("string"))
                     Strings[(string)item.Attribute("name")] = Unescape(item.Value);
+                foreach (var item in XElement.Load(file).Elements("color"))
+                    Colors[(string)item.Attribute("name")] = item.Value.Trim();
             }
         }
 
@@ -85,6 +88,14 @@ namespace Host
             return Strings[name.Name];
         }
 
+        /// <summary>A colour resource as ARGB (#RGB, #ARGB, #RRGGBB or #AARRGGBB).</summary>
+        public static int GetColor(int id)
+        {
+            var hex = Colors[Name(id)].TrimStart('#');
+            if (hex.Length <= 4) hex = string.Concat(hex.Select(c => new string(c, 2)));
+            return unchecked((int)Convert.ToUInt32(hex.Length == 6 ? "ff" + hex : hex, 16));
+        }
+
         /// <summary>An attribute's text: a @string reference resolved, or the literal text.</summary>
         public static string Text(string value)
         {
@@ -118,11 +129,7 @@ namespace Host
                 case "invisible": view.Visibility = ViewStates.Invisible; break;
             }
             if ((string)element.Attribute(A + "enabled") == "false") view.Enabled = false;
-            if (view is Android.Widget.TextView text)
-            {
-                text.Text = Text((string)element.Attribute(A + "text")) ?? text.Text;
-                text.Hint = Text((string)element.Attribute(A + "hint"));
-            }
+            if (view is Android.Widget.TextView text) text.Text = Text((string)element.Attribute(A + "text")) ?? text.Text;
             if (view is Android.Widget.CompoundButton button) button.Checked = (string)element.Attribute(A + "checked") == "true";
             if (view is Android.Widget.ImageView image && element.Attribute(A + "src") != null) image.ImageName = ((string)element.Attribute(A + "src")).Split('/').Last();
             if (view is Android.Support.Design.Widget.NavigationView navigation && element.Attribute(App + "menu") != null)
