@@ -268,9 +268,12 @@ namespace Android.Widget
 
         public Bitmap Bitmap;
         public string ImageName;
-        public Drawable Drawable => Bitmap == null && ImageName == null ? null : new ResourceDrawable(ImageName ?? "bitmap");
+        bool _bitmapSet;
 
-        public void SetImageBitmap(Bitmap bitmap) { Bitmap = bitmap; ImageName = null; }
+        /// <summary>As on Android, null until an image is set; a bitmap set, even null, gives a drawable.</summary>
+        public Drawable Drawable => !_bitmapSet && ImageName == null ? null : new ResourceDrawable(ImageName ?? "bitmap");
+
+        public void SetImageBitmap(Bitmap bitmap) { Bitmap = bitmap; ImageName = null; _bitmapSet = true; }
         public void SetImageResource(int resId) { ImageName = Res.Name(resId); Bitmap = null; }
     }
 
