@@ -46,15 +46,14 @@ namespace com.Drabelix.ZoomFI.App
                 };
                 var mediaUrl = GetValueFromJson(json, ImageMetadata.MEDIA_URL);
                 var mediaThumbnailUrl = GetValueFromJson(json, ImageMetadata.THUMBNAIL_MEDIA_URL);
-                // The thumbnail is renamed after the media file name, so two legacy bookmarks
-                // whose media share a file name map to the same thumbnail path.
+                // The thumbnail is renamed after the media file name; two legacy bookmarks whose
+                // media share a file name map to the same thumbnail path.
                 var newUrl = Path.Combine(AppUtils.ThumbnailDir, LocalUtils.GetFileName(mediaUrl));
 
-                // Only thumbnails still on disk are moved; otherwise the old path is kept as is.
-                if (File.Exists(mediaThumbnailUrl))
+                // Only thumbnails still on disk are moved, and only where no other thumbnail took
+                // that name; otherwise the old path is kept as is.
+                if (File.Exists(mediaThumbnailUrl) && !File.Exists(newUrl))
                 {
-                    // Moving throws if newUrl already exists, which sends this bookmark to the
-                    // catch and drops it.
                     File.Move(mediaThumbnailUrl, newUrl);
                     mediaThumbnailUrl = newUrl;
                 }

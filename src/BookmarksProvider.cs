@@ -37,9 +37,9 @@ namespace com.Drabelix.ZoomFI.App
 
             if (!File.Exists(path))
             {
-                // With no list file, the legacy import is waited on synchronously. A non-empty
-                // import then still reads the missing file, because nothing here writes it first.
-                bookmarks = LegacyDbImporter.Instance.GetImportDataAsync().Result.ToList();
+                // With no list file, the legacy import runs first. A non-empty import writes the
+                // list file through AddBookmarksAsync, which is then read below.
+                bookmarks = (await LegacyDbImporter.Instance.GetImportDataAsync()).ToList();
                 if (!bookmarks.Any())
                 {
                     return Enumerable.Empty<Bookmark>();

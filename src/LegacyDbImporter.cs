@@ -76,13 +76,14 @@ namespace com.Drabelix.ZoomFI.App
 
         public static async Task<IEnumerable<Bookmark>> GetImportDataAsync(SQLiteDatabase db)
         {
+            ICursor cursor = null;
             try
             {
                 var favourites = new List<Bookmark>();
 
                 // Each row must hold the three ImageMetadata columns read below; a missing column
                 // throws and the whole import returns empty.
-                var cursor = db.RawQuery("SELECT * FROM Favourites", null);
+                cursor = db.RawQuery("SELECT * FROM Favourites", null);
                 cursor.MoveToFirst();
                 // MoveToFirst on an empty cursor leaves Position at 0 and Count at 0, so the loop
                 // body never runs.
@@ -124,6 +125,7 @@ namespace com.Drabelix.ZoomFI.App
                 // Any failure, including a missing table, is logged and reported as no bookmarks
                 // instead of being thrown to the caller.
                 LogUtil.Log(e.Message + "\r\n" + e.StackTrace);
+                cursor?.Close();
 
                 return Enumerable.Empty<Bookmark>();
             }

@@ -254,8 +254,16 @@ namespace com.Drabelix.ZoomFI.App
 
                 if (hasFilesAccess)
                 {
+                    // A list file that cannot be read shows the error over an empty list.
+                    if (t.IsFaulted)
+                    {
+                        Toast.MakeText(this, Resource.String.message_title_error, ToastLength.Long).Show();
+                        _bookmarks = _bookmarks ?? new List<Bookmark>();
+                    }
+
                     // The adapter is created once and its click handlers are attached only then.
                     // Later resumes just swap the data, which avoids attaching the handlers twice.
+                    // A query restored after recreation is applied once the adapter exists.
                     if (_adapter == null)
                     {
                         _adapter = new BookmarksAdapter(_bookmarks, _sparseBooleanArray, _inGridView);
@@ -268,10 +276,14 @@ namespace com.Drabelix.ZoomFI.App
                         _adapter.ProfileImageClick += OnProfileImageClick;
                         _adapter.ItemRemoveBookmarkClick += OnItemRemoveBookmarkClick;
                         _recyclerView.SetAdapter(_adapter);
+                        if (!string.IsNullOrEmpty(_searchTerm))
+                        {
+                            _adapter.OnQueryTextChange(_searchTerm);
+                        }
                     }
                     else
                     {
-                        _adapter.UpdateItems(_bookmarks, _inGridView);
+                        _adapter.ResetItems(_bookmarks);
                     }
 
                     UpdateEmptyViewVisibility();
@@ -756,8 +768,8 @@ namespace com.Drabelix.ZoomFI.App
             _searchView.SetSearchableInfo(searchManager.GetSearchableInfo(ComponentName));
             _searchView.QueryTextChange += delegate (object sender, SearchView.QueryTextChangeEventArgs newText)
            {
-               // The menu can be built before the first load finishes. Queries typed at that point
-               // are not applied.
+               // The menu can be built before the first load finishes. A query set at that point
+               // is applied when the adapter is created.
                if (_adapter == null)
                {
                    return;
@@ -810,7 +822,7 @@ namespace com.Drabelix.ZoomFI.App
                     _inGridView = false;
                     _layoutManager = new LinearLayoutManager(this);
                     _adapter.OnLayoutManagerChanged(false);
-                    _adapter.UpdateItems(_bookmarks, _inGridView);
+                    _adapter.ResetItems(_bookmarks);
                     _recyclerView.SetLayoutManager(_layoutManager);
 
                     UpdateDisplayMenu();
@@ -819,8 +831,7 @@ namespace com.Drabelix.ZoomFI.App
                 case Resource.Id.action_grid_view:
                     _inGridView = true;
                     _layoutManager = new GridLayoutManager(this, SpanCount);
-                    // Grid mode keeps the current items. OnLayoutManagerChanged narrows the
-                    // adapter's Bookmarks to the filtered set.
+                    // Grid mode keeps the current items and the search over all bookmarks.
                     _adapter.OnLayoutManagerChanged(true);
                     _recyclerView.SetLayoutManager(_layoutManager);
 
@@ -1045,9 +1056,14 @@ namespace com.Drabelix.ZoomFI.App
                 SortBookmarks();
             }).ContinueWith(t =>
             {
-                _adapter.UpdateItems(_bookmarks, _inGridView);
-                UpdateEmptyViewVisibility();
-                HideLoadingView();
+                // Before the first load has made the adapter, or with storage refused, there is
+                // no list to update.
+                if (_adapter != null)
+                {
+                    _adapter.ResetItems(_bookmarks);
+                    UpdateEmptyViewVisibility();
+                    HideLoadingView();
+                }
                 _swipeToRefresh.Refreshing = false;
                 DisableUserSelection(false);
             }, uiScheduler);
@@ -1086,11 +1102,13 @@ namespace com.Drabelix.ZoomFI.App
             {
                 // Videos are shared from their video file and everything else from the media file.
                 // Each path is turned into a content URI through this app's FileProvider
-                // authority, package name plus ".provider".
+                // authority, package name plus ".provider". Photos and videos together are typed
+                // as any media.
                 var file = bookmark.ImageMetadata.IsVideo ? new Java.IO.File(bookmark.MediaVideoUrl) : new Java.IO.File(bookmark.MediaUrl);
                 var uri = Android.Support.V4.Content.FileProvider.GetUriForFile(ApplicationContext, ApplicationContext.PackageName + ".provider", file);
                 filesToShare.Add(uri);
-                shareIntent.SetDataAndType(uri, "video/*");
+                var type = bookmark.ImageMetadata.IsVideo ? "video/*" : "image/*";
+                shareIntent.SetDataAndType(uri, shareIntent.Type == null || shareIntent.Type == type ? type : "*/*");
             }
 
             // Receivers may read the shared URIs only because of this read grant.
@@ -1176,7 +1194,7 @@ namespace com.Drabelix.ZoomFI.App
                     }
                     else
                     {
-                        _adapter.UpdateItems(GetSortedBookmarks(), _inGridView);
+                        _adapter.ResetItems(GetSortedBookmarks());
                     }
 
                     // Only a multi-item delete runs inside action mode. The now-empty selection
@@ -1208,6 +1226,7 @@ namespace com.Drabelix.ZoomFI.App
             public ImageView VideoMarkerView { get; private set; }
             public ImageView MultipleMarkerView { get; private set; }
             public TextView UserName { get; private set; }
+            public Bookmark Bookmark { get; set; }
 
             public View Container { get; private set; }
             public View Divider { get; private set; }
@@ -1561,6 +1580,7 @@ namespace com.Drabelix.ZoomFI.App
                     case ListItem.TypeContent:
                         var viewHolder = (BookmarkInfoViewHolder)holder;
                         var bookmark = (listItem as ContentItem).Bookmark;
+                        viewHolder.Bookmark = bookmark;
 
                         viewHolder.UserName.Text = bookmark.ImageMetadata.UserName;
                         // Index of the first case-insensitive match of the search term in the user
@@ -1600,7 +1620,7 @@ namespace com.Drabelix.ZoomFI.App
                             {
                                 // With no valid thumbnail, one is generated off the UI thread from
                                 // the full media and then decoded for the cell. The continuation
-                                // runs on the UI thread.
+                                // runs on the UI thread, and skips a holder rebound to another row.
                                 Task.Run(() =>
                                 {
                                     var bitmap = BitmapFactory.DecodeFile(bookmark.MediaUrl);
@@ -1608,7 +1628,10 @@ namespace com.Drabelix.ZoomFI.App
                                     thumbnailBitmap = BitmapFactory.DecodeFile(bookmark.MediaThumbnailUrl);
                                 }).ContinueWith(t =>
                                 {
-                                    viewHolder.Image.SetImageBitmap(thumbnailBitmap);
+                                    if (viewHolder.Bookmark == bookmark)
+                                    {
+                                        viewHolder.Image.SetImageBitmap(thumbnailBitmap);
+                                    }
                                 }, TaskScheduler.FromCurrentSynchronizationContext());
 
                             }
@@ -1655,7 +1678,10 @@ namespace com.Drabelix.ZoomFI.App
                                 }
                             }).ContinueWith(t =>
                             {
-                                viewHolder.ProfileImage.SetImageBitmap(profileBitmap);
+                                if (viewHolder.Bookmark == bookmark)
+                                {
+                                    viewHolder.ProfileImage.SetImageBitmap(profileBitmap);
+                                }
                             }, TaskScheduler.FromCurrentSynchronizationContext());
                         }
 
@@ -1777,16 +1803,11 @@ namespace com.Drabelix.ZoomFI.App
             }
 
             /// <summary>
-            /// Switching to grid narrows Bookmarks to the currently filtered set, so later searches
-            /// run over that subset only.
+            /// Switching the layout keeps the rows shown and the search over all bookmarks.
             /// </summary>
             public void OnLayoutManagerChanged(bool inGridView)
             {
                 _inGridView = inGridView;
-                if (inGridView)
-                {
-                    Bookmarks = GetFilteredBookmarks();
-                }
                 NotifyDataSetChanged();
             }
 

@@ -77,9 +77,9 @@ namespace com.Drabelix.ZoomFI.App
             ImageButton imageButtonSave = FindViewById<ImageButton>(Resource.Id.ImageButtonSave);
             imageButtonSave.Click += (s, e) =>
             {
-                // Saving is skipped when the file already exists, so a second tap neither rewrites
-                // it nor shows the toast.
-                if (!File.Exists(_fileName))
+                // Saving is skipped until the picture has loaded, and when the file already exists,
+                // so a second tap neither rewrites it nor shows the toast.
+                if (_bitmap != null && !File.Exists(_fileName))
                 {
                     // Saves the bitmap as loaded; rotations applied in the view are not included.
                     CommonUtils.SaveImage(_bitmap, _fileName);
@@ -109,14 +109,18 @@ namespace com.Drabelix.ZoomFI.App
                         }
                         else
                         {
-                            // A failed download can leave _bitmap null, which leaves the view
-                            // empty and makes Rotate do nothing.
+                            // A failed download leaves _bitmap null: the view stays empty, an
+                            // error is shown, and Rotate and Save do nothing.
                             _bitmap = await CommonUtils.GetImageBitmapFromUrlAsync(_profileUrl);
                         }
                     }).ContinueWith(t =>
                     {
                         _imageView.SetImageBitmap(_bitmap);
                         HideLoadingView();
+                        if (_bitmap == null)
+                        {
+                            Toast.MakeText(this, Resource.String.message_title_error, ToastLength.Long).Show();
+                        }
                     }, UIThread);
                 }
             }

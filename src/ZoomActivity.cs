@@ -218,11 +218,16 @@ namespace com.Drabelix.ZoomFI.App
 					Task.Run(() =>
 					{
 						_savedBookmarks = new List<Bookmark>(AddRemoveFromBookmarksAsync().Result);
-
-						UpdateBookmarkIsSaved();
 					}).ContinueWith(t =>
 					{
 						HideLoadingView();
+						if (t.IsFaulted)
+						{
+							Android.Widget.Toast.MakeText(this, Resource.String.message_title_error, ToastLength.Long).Show();
+							return;
+						}
+
+						UpdateBookmarkIsSaved();
 						OnAfterAddRemoveBookmark();
 					}, UIThread);
 				}
@@ -263,6 +268,13 @@ namespace com.Drabelix.ZoomFI.App
 					_savedBookmarks = new List<Bookmark>(savedBookmarks);
 				}).ContinueWith(t =>
 				{
+					if (t.IsFaulted)
+					{
+						Android.Widget.Toast.MakeText(this, Resource.String.message_title_error, ToastLength.Long).Show();
+						Finish();
+						return;
+					}
+
 					UpdateBookmarkIsSaved();
 
 					_bookmarks = LocalUtils.GetMultipleBookmarks(_bookmark, false).Select(b => new BookmarkExtended(b)).ToList();
@@ -308,6 +320,7 @@ namespace com.Drabelix.ZoomFI.App
 		protected override void OnDestroy()
 		{
 			_zoomPagerAdapter?.RestoreSystemVolume();
+			UnregisterReceiver(_downloadCompletedBroadcastReceiver);
 
 			base.OnDestroy();
 		}

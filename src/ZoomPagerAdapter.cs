@@ -143,13 +143,10 @@ namespace com.Drabelix.ZoomFI.App
                 // Shown before the URI is set and hidden again in Prepared.
                 loadingView.Visibility = ViewStates.Visible;
 
-                // Setting the URI happens on a worker thread, so the VideoViewPlayer below may be
-                // assigned before Prepared fires; the handler reads it through Bookmarks.
-                Task.Run(() =>
-                {
-                    Uri uri = Uri.Parse(bookmarkExtended.Bookmark.ImageMetadata.VideoUrl);
-                    videoView.SetVideoURI(uri);
-                });
+                // Prepared fires after the VideoViewPlayer below is assigned; the handler reads it
+                // through Bookmarks.
+                Uri uri = Uri.Parse(bookmarkExtended.Bookmark.ImageMetadata.VideoUrl);
+                videoView.SetVideoURI(uri);
 
                 bookmarkExtended.VideoViewPlayer = new VideoViewPlayer(_context, videoView, _videoPlayerListener.OnStarted, _videoPlayerListener.OnPaused,
                             _videoPlayerListener.OnTotalDurationUpdated, _videoPlayerListener.OnCurrentDurationUpdated, _videoPlayerListener.VideoSeekBar);
@@ -180,6 +177,13 @@ namespace com.Drabelix.ZoomFI.App
                     Task<Bitmap>.Run(async () => bookmarkExtended.Bitmap = await CommonUtils.GetImageBitmapFromUrlAsync(url)).ContinueWith(t =>
                     {
                         loadingView.Visibility = ViewStates.Gone;
+
+                        // A failed download shows the error and reports nothing as loaded.
+                        if (t.IsFaulted || bookmarkExtended.Bitmap == null)
+                        {
+                            Toast.MakeText(_context, Resource.String.message_title_error, ToastLength.Long).Show();
+                            return;
+                        }
 
                         imageView.SetImageBitmap(bookmarkExtended.Bitmap);
 

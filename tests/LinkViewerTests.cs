@@ -48,6 +48,8 @@ namespace Tests
             Assert.Contains(control, screen);
             Assert.Contains("FloatingActionButton #fabPurchase", screen);
             Assert.DoesNotContain("Loading", screen);
+            Run("back");
+            Assert.Empty(Device.Receivers);
         }
 
         [Theory]
@@ -58,6 +60,7 @@ namespace Tests
             var screen = Share(code);
 
             Assert.Contains("page 1/1\n        PhotoView #image_view\n", screen);
+            Assert.Contains("toast: \"Error\"", screen);
             Assert.DoesNotContain("VideoView", screen);
             Assert.DoesNotContain("multiplePositionView", screen);
         }
@@ -160,6 +163,20 @@ namespace Tests
             Assert.False(File.Exists(InApp("photo1.jpg")));
             Assert.Equal("[]", File.ReadAllText(InApp("bookmarks.json")));
             Assert.Contains("TextView #empty", Run("back", "launch"));
+        }
+
+        [Fact]
+        public void RemovingABookmarkThatCannotBeWrittenShowsTheError()
+        {
+            Paid();
+            Run("share " + Post + "PHOTO1/", "tap itemAddBookmark");
+            Downloaded("photo1.jpg");
+            Directory.Delete(AppDir, true);
+
+            var screen = Run("tap itemAddBookmark");
+
+            Assert.Contains("toast: \"Error\"", screen);
+            Assert.DoesNotContain("Bookmark removed", screen);
         }
 
         [Fact]

@@ -71,6 +71,7 @@ namespace Tests
         public void DeniedStorageShowsTheErrorWhoseOkClosesTheApp()
         {
             Assert.Contains("\"Error\"", Run("launch", "button positive", "button positive", "deny"));
+            Assert.DoesNotContain("view_disable_layout", Run("swipe down"));
             Assert.Contains("(home screen", Run("button positive"));
             Assert.False(Directory.Exists(AppDir));
         }
@@ -200,6 +201,7 @@ namespace Tests
             Assert.Equal(new[] { "multi[user]", "Video[User]" }, Names(Run("type search USER")));
             Assert.Contains("TextView #empty", Run("type search zzz"));
             Assert.Equal(new[] { "multiuser", "VideoUser", "oldphoto" }, Names(Run("type search ")));
+            Assert.Equal(3, Rows(Run("type search USER", "menu action_grid_view", "type search ")).Length);
         }
 
         [Fact]
@@ -224,7 +226,7 @@ namespace Tests
 
             screen = Run("menu action_share");
             const string uri = "content://com.Drabelix.ZoomFI.App.provider/external/ZoomFI/";
-            Assert.Contains($"SEND_MULTIPLE data={uri}video1.mp4 type=video/* flags=GrantReadUriPermission", screen);
+            Assert.Contains($"SEND_MULTIPLE data={uri}video1.mp4 type=*/* flags=GrantReadUriPermission", screen);
             Assert.Contains($"STREAM=[{uri}multi1_a.jpg, {uri}video1.mp4]", screen);
 
             Assert.Contains("Delete the selected items?", Run("menu action_delete"));
@@ -235,6 +237,22 @@ namespace Tests
             Assert.Equal(new[] { "Thumbnails", "bookmarks.json", "photo1.jpg" }, Directory.GetFileSystemEntries(AppDir).Select(Path.GetFileName).Where(n => n != "log.txt").OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal(new[] { "photo1.jpg" }, Directory.GetFiles(AppUtils.ThumbnailDir).Select(Path.GetFileName));
             Assert.Single(Stored());
+            Assert.Contains("type=image/*", Run("longtap list_element_image_layout 0", "menu action_share"));
+            Assert.Contains("TextView #empty", Run("menu search", "type search user"));
+        }
+
+        [Fact]
+        public void UnreadableBookmarkListShowsTheErrorOverAnEmptyListAndInTheViewer()
+        {
+            Installed();
+            File.WriteAllText(Json, "");
+
+            var screen = Run("launch");
+            Assert.Contains("toast: \"Error\"", screen);
+            Assert.Contains("TextView #empty", screen);
+
+            Assert.Contains("toast: \"Error\"", screen = Run("share https://www.instagram.com/p/PHOTO1/"));
+            Assert.StartsWith("== MainActivity", screen);
         }
 
         [Fact]

@@ -164,6 +164,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ProfilePictureThatFailsToLoadIsNotSaved()
+        {
+            Installed();
+            var photo = new Bookmark(new ImageMetadata { UserName = "gone", Url = Cdn + "photo1.jpg?x=1", ProfileUrl = Cdn + "gone_profile.jpg?x=1" }, Path.Combine(AppDir, "photo1.jpg"));
+            File.Copy(Site("t51.2885-15/e35/photo1.jpg"), photo.MediaUrl);
+            File.WriteAllText(Path.Combine(AppDir, "bookmarks.json"), JsonConvert.SerializeObject(new[] { photo }));
+
+            var screen = Run("launch", "tap list_element_profile_image", "tap ImageButtonSave");
+
+            Assert.StartsWith("== ProfileActivity", screen);
+            Assert.False(File.Exists(Path.Combine(AppDir, "gone_profile.jpg")));
+        }
+
+        [Fact]
         public void ProfilePictureSavedInTheAppFolderIsLoadedFromThere()
         {
             Installed();

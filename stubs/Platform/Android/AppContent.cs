@@ -40,6 +40,7 @@ namespace Android.Content
             Device.Run(() => Device.Receivers.Add((receiver, filter)));
             return null;
         }
+        public void UnregisterReceiver(BroadcastReceiver receiver) => Device.Run(() => Device.Receivers.RemoveAll(r => r.Receiver == receiver));
         public void SendBroadcast(Intent intent) => Device.SendBroadcast(intent);
         public virtual void SetTheme(int resId) { ThemeResId = resId; }
         public PackageManager PackageManager => new PackageManager();

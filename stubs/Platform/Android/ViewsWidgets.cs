@@ -63,6 +63,12 @@ namespace Android.Views
         public void SetPaddingRelative(int start, int top, int end, int bottom) => SetPadding(start, top, end, bottom);
         public void SetBackgroundResource(int resId) { }
 
+        /// <summary>As Android's view root: a view that redraws is changed on the UI thread only.</summary>
+        protected static void CheckThread()
+        {
+            if (!Device.Ui.IsCurrent) throw new Java.Lang.RuntimeException("Only the original thread that created a view hierarchy can touch its views.");
+        }
+
         public class LongClickEventArgs : EventArgs
         {
             public LongClickEventArgs(bool handled) { Handled = handled; }
@@ -273,8 +279,8 @@ namespace Android.Widget
         /// <summary>As on Android, null until an image is set; a bitmap set, even null, gives a drawable.</summary>
         public Drawable Drawable => !_bitmapSet && ImageName == null ? null : new ResourceDrawable(ImageName ?? "bitmap");
 
-        public void SetImageBitmap(Bitmap bitmap) { Bitmap = bitmap; ImageName = null; _bitmapSet = true; }
-        public void SetImageResource(int resId) { ImageName = Res.Name(resId); Bitmap = null; }
+        public void SetImageBitmap(Bitmap bitmap) { CheckThread(); Bitmap = bitmap; ImageName = null; _bitmapSet = true; }
+        public void SetImageResource(int resId) { CheckThread(); ImageName = Res.Name(resId); Bitmap = null; }
     }
 
     public class ImageButton : ImageView
@@ -305,6 +311,7 @@ namespace Android.Widget
 
         void SetSource(string source)
         {
+            CheckThread();
             Source = source;
             CurrentPosition = 0;
             Device.Post(() => Prepared?.Invoke(this, EventArgs.Empty));
