@@ -80,7 +80,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SwitchingTheAppOffInSettingsStopsTheWatcher()
+        public void SwitchingTheAppOffInSettingsStopsTheWatcherAndOnStartsItAgain()
         {
             Installed();
             Run("launch", "tap toolbar", "menu nav_settings");
@@ -92,6 +92,8 @@ namespace Tests
             Assert.Equal(0, ClipboardListeners());
             Assert.False(Prefs.Get("IsAppEnabled", true));
             Assert.Contains("== SettingsActivity", Run("clip https://www.instagram.com/p/PHOTO1/"));
+            Run("pref IsAppEnabled");
+            Assert.Equal(1, ClipboardListeners());
         }
     }
 }

@@ -46,8 +46,7 @@ namespace com.Drabelix.ZoomFI.App.Services
         {
             try
             {
-                // StartForegroundService is used from API 26 up; any failure to start is silently
-                // ignored.
+                // StartForegroundService is used from API 26 up; a failure to start is logged.
                 if ((int)Build.VERSION.SdkInt > 25)
                 {
                     context.StartForegroundService(GetServiceIntent(context));
@@ -57,9 +56,9 @@ namespace com.Drabelix.ZoomFI.App.Services
                     context.StartService(GetServiceIntent(context));
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
-
+                LogUtil.Log("ZoomForegroundService Error starting: " + ex.Message);
             }
         }
         
@@ -74,12 +73,12 @@ namespace com.Drabelix.ZoomFI.App.Services
         }
 
         /// <summary>
-        /// The processor is disposed here to unhook the clipboard listener before foreground is
-        /// dropped.
+        /// Android calls OnDestroy when the service stops, without disposing it, so the processor
+        /// is disposed here to unhook the clipboard listener before foreground is dropped.
         /// </summary>
-        protected override void Dispose(bool disposing)
+        public override void OnDestroy()
         {
-            base.Dispose(disposing);
+            base.OnDestroy();
 
             if (_clipboardProcessor != null)
             {

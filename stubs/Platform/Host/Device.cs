@@ -272,9 +272,9 @@ namespace Host
             Post(() =>
             {
                 if (!Services.Remove(intent.Component, out var service)) return;
+                // As on Android, onDestroy ends the service; nothing disposes its managed peer.
                 service.OnDestroy();
                 service.StopForeground(true);
-                service.Dispose();
             });
             return true;
         }
