@@ -141,6 +141,23 @@ namespace Tests
         }
 
         [Fact]
+        public void DownloadServiceKeepsEachFilesFolderAndRunsUntilItsLastDownloadEnds()
+        {
+            var listed = (System.Collections.IDictionary)typeof(DownloadService).GetField("DownloadDic", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var video = Cdn + "t50.2886-16/video1.mp4?a";
+            DownloadService.Start(Device.AppContext, Cdn + "t51.2885-15/e35/photo1.jpg?a", true);
+            DownloadService.Start(Device.AppContext, Cdn + "t51.2885-15/e35/private1.jpg?a");
+            Thread.Sleep(500);
+            DownloadService.Start(Device.AppContext, video);
+            for (int i = 0; i < 300 && (!listed.Contains(video) || Device.Services.Count == 0); i++) Thread.Sleep(10);
+            for (int i = 0; i < 300 && Device.Services.Count > 0; i++) Thread.Sleep(50);
+
+            Assert.False(listed.Contains(video));
+            Assert.True(File.Exists(Path.Combine(AppUtils.ThumbnailDir, "photo1.jpg")));
+            Assert.True(File.Exists(InApp("private1.jpg")));
+        }
+
+        [Fact]
         public void BookmarkSavesThePostWithItsFilesAndRemovingDeletesThem()
         {
             Paid();

@@ -18,7 +18,6 @@ namespace com.Drabelix.ZoomFI.App.Services
         public const string IsThumbnailParameter = "IsThumbnailParameter";
         public const int ServiceRunningNotificationID = 32139;
 
-        private bool _downloadInProgress = true;
         private static readonly ConcurrentDictionary<string, bool> DownloadDic = new ConcurrentDictionary<string, bool>();
 
         public override IBinder OnBind(Intent intent)
@@ -28,33 +27,43 @@ namespace com.Drabelix.ZoomFI.App.Services
 
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
+            // A sticky restart after the process was killed brings a null intent and no download.
+            if (intent == null)
+            {
+                Stop(this);
+                return StartCommandResult.NotSticky;
+            }
+
             string downloadUrl = intent.GetStringExtra(DownloadUrlParameter);
             bool isThumbnail = intent.GetBooleanExtra(IsThumbnailParameter, false);
 
-            // The path callback is shared by every download, so the last started intent's
-            // thumbnail flag decides the folder for all files still in flight. The file name is
-            // the last segment of the URL path, so two URLs ending in the same name write to the
-            // same file.
+            // The path callback is shared by every download, so each file's folder comes from the
+            // thumbnail flag kept with its URL. The file name is the last segment of the URL path,
+            // the name the app looks the file up by, so two URLs ending in the same name write to
+            // the same file.
             CrossDownloadManager.Current.PathNameForDownloadedFile = file =>
             {
                 string name = Android.Net.Uri.Parse(file.Url).Path.Split('/').Last();
-                return Path.Combine(isThumbnail ? AppUtils.ThumbnailDir : AppUtils.AppDir, name);
+                return Path.Combine(DownloadDic[file.Url] ? AppUtils.ThumbnailDir : AppUtils.AppDir, name);
             };
 
-            // Foreground is entered before any early exit so that a start through
+            // Foreground is entered for every delivered intent so that a start through
             // StartForegroundService is always answered with a notification.
             StartForeground(ServiceRunningNotificationID, CreateServiceNotification());
 
             // The static dictionary keeps a URL from being fetched twice while an earlier copy is
-            // still running; the key is removed only when polling ends.
+            // still running; the key is removed when polling ends or the download fails.
             if (!DownloadDic.ContainsKey(downloadUrl))
             {
-                DownloadDic[downloadUrl] = true;
-                Task.Run(() => DownloadAsync(downloadUrl));
+                DownloadDic[downloadUrl] = isThumbnail;
+                Task.Run(() => DownloadAsync(downloadUrl)).ContinueWith(t =>
+                {
+                    LogUtil.Log("DownloadService Error " + downloadUrl + ": " + t.Exception.GetBaseException().Message);
+                    DownloadDic.TryRemove(downloadUrl, out _);
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
 
-            // Sticky means the system may restart the service with a null intent, and
-            // GetStringExtra on that would throw here.
+            // Sticky means the system may restart the service with a null intent, handled above.
             return StartCommandResult.Sticky;
         }
 
@@ -93,6 +102,7 @@ namespace com.Drabelix.ZoomFI.App.Services
             // Yield makes the caller return before any download work runs.
             await Task.Yield();
 
+            bool downloadInProgress = true;
             await Task.Run(async () =>
             {
                 var downloadManager = CrossDownloadManager.Current;
@@ -101,22 +111,24 @@ namespace com.Drabelix.ZoomFI.App.Services
                 // start downloading and wait for finished
                 downloadManager.Start(file, true);
 
-                // The flag is per instance and starts true, so every call polls once a second
-                // until its file leaves the in-progress states.
-                while (_downloadInProgress)
+                // The flag is per call and starts true, so every call polls once a second
+                // until its own file leaves the in-progress states.
+                while (downloadInProgress)
                 {
                     await Task.Delay(1000);
 
-                    _downloadInProgress = IsDownloading(file);
+                    downloadInProgress = IsDownloading(file);
                 }
             });
 
-            // After the loop the flag is always false, so the service stops itself after each
-            // finished download even if other URLs are still listed.
-            if (!_downloadInProgress)
+            // The service stops itself once no other URL is still listed.
+            if (!downloadInProgress)
             {
                 DownloadDic.TryRemove(downloadUrl, out _);
-                Stop(this);
+                if (DownloadDic.IsEmpty)
+                {
+                    Stop(this);
+                }
             }
         }
 
@@ -151,9 +163,9 @@ namespace com.Drabelix.ZoomFI.App.Services
 
         protected override void Dispose(bool disposing)
         {
-            base.Dispose(disposing);
-            // Foreground is dropped only after base disposal and removes the notification.
+            // Foreground is dropped, removing the notification, before base disposal.
             StopForeground(true);
+            base.Dispose(disposing);
         }
     }
 }
