@@ -39,6 +39,7 @@ namespace Tests
         [InlineData("PHOTO1", "PhotoView #image_view [40x30 photo1.jpg]", "ImageButton #rotateLeftButton")]
         [InlineData("VIDEO1", "VideoView #VideoView video video1.mp4 ", "ImageButton #itemTogglePlay")]
         [InlineData("MULTI1", "page 1/3", "TextView #multiplePositionView \"1/3\"")]
+        [InlineData("MINI1", "PhotoView #image_view [40x30 photo1.jpg]", "ImageButton #rotateLeftButton")]
         public void SharedLinkShowsThePostsMediaAsPages(string code, string media, string control)
         {
             var screen = Share(code);

@@ -286,7 +286,7 @@ public class ImageMetadata
     /// </summary>
     private static void ExtractConfigData(ImageMetadata imageMetadata, string content, InstagramPostType postType)
     {
-        var pattern = "<script type=\"text/javascript\">window._sharedData\\s*=(?<json>.+)\\s*;</script>";
+        var pattern = "<script type=\"text/javascript\">window._sharedData\\s*=(?<json>.+?)\\s*;</script>";
 
         var regex = new Regex(pattern);
         var match = regex.Match(content);
@@ -398,16 +398,16 @@ public class ImageMetadata
 
     private static IEnumerable<(string, string)> GetAttributes(string content)
     {
-        // The greedy groups span to the last quote on a line, so several tags on one line merge
-        // into a single match.
-        var pattern = "<meta property=\"og:(?<name>.+)\" content=\"(?<value>.+)\".*/>";
+        // The groups stop at a quote and the match at the tag's end, so several tags on one line
+        // give one match each.
+        var pattern = "<meta property=\"og:(?<name>[^\"]+)\" content=\"(?<value>[^\"]+)\"[^>]*/>";
 
         var regex = new Regex(pattern);
         var matches = regex.Matches(content);
 
         var attrs = matches.Select(match => (match.Groups["name"].Value, match.Groups["value"].Value));
 
-        var mediumPattern = "<meta name=\"medium\" content=\"(?<value>.+)\".*/>";
+        var mediumPattern = "<meta name=\"medium\" content=\"(?<value>[^\"]+)\"[^>]*/>";
 
         var mediumRegex = new Regex(mediumPattern);
         var mediumMatch = mediumRegex.Match(content);
