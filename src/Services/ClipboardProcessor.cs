@@ -31,12 +31,10 @@ namespace com.Drabelix.ZoomFI.App.Services
             {
                 ClipboardManager clipboard = (ClipboardManager)BaseContext.GetSystemService(ClipboardService);
                 ClipData clipData = clipboard.PrimaryClip;
-                ImageMetadata imageMetadata = null;
 
-                // imageMetadata is not reset per item, so one valid result can launch the viewer
-                // again for later items in the same clip.
                 for (int i = 0; i < clipData.ItemCount; i++)
                 {
+                    ImageMetadata imageMetadata = null;
                     ClipData.Item item = clipData.GetItemAt(i);
                     string url = item.Text;
 
