@@ -39,6 +39,7 @@ namespace Tests
         [InlineData("PHOTO1", "PhotoView #image_view [40x30 photo1.jpg]", "ImageButton #rotateLeftButton")]
         [InlineData("VIDEO1", "VideoView #VideoView video video1.mp4 ", "ImageButton #itemTogglePlay")]
         [InlineData("MULTI1", "page 1/3", "TextView #multiplePositionView \"1/3\"")]
+        [InlineData("MINI1", "PhotoView #image_view [40x30 photo1.jpg]", "ImageButton #rotateLeftButton")]
         public void SharedLinkShowsThePostsMediaAsPages(string code, string media, string control)
         {
             var screen = Share(code);
@@ -141,6 +142,23 @@ namespace Tests
 
             Assert.True(File.Exists(Path.Combine(AppUtils.ThumbnailDir, "video1_poster.jpg")));
             Assert.DoesNotContain("\"Downloading media\"", Run("screen"));
+        }
+
+        [Fact]
+        public void DownloadServiceKeepsEachFilesFolderAndRunsUntilItsLastDownloadEnds()
+        {
+            var listed = (System.Collections.IDictionary)typeof(DownloadService).GetField("DownloadDic", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var video = Cdn + "t50.2886-16/video1.mp4?a";
+            DownloadService.Start(Device.AppContext, Cdn + "t51.2885-15/e35/photo1.jpg?a", true);
+            DownloadService.Start(Device.AppContext, Cdn + "t51.2885-15/e35/private1.jpg?a");
+            Thread.Sleep(500);
+            DownloadService.Start(Device.AppContext, video);
+            for (int i = 0; i < 300 && (!listed.Contains(video) || Device.Services.Count == 0); i++) Thread.Sleep(10);
+            for (int i = 0; i < 300 && Device.Services.Count > 0; i++) Thread.Sleep(50);
+
+            Assert.False(listed.Contains(video));
+            Assert.True(File.Exists(Path.Combine(AppUtils.ThumbnailDir, "photo1.jpg")));
+            Assert.True(File.Exists(InApp("private1.jpg")));
         }
 
         [Fact]
