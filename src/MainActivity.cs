@@ -118,7 +118,7 @@ namespace com.Drabelix.ZoomFI.App
 
             // The foreground service is started only below API 29, and only when the app's own
             // setting enables it.
-            if ((int) Build.VERSION.SdkInt < 29 && LocalUtils.IsAppEnabled())
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Q && LocalUtils.IsAppEnabled())
             {
                 ZoomForegroundService.Start(this);
             }
@@ -499,7 +499,7 @@ namespace com.Drabelix.ZoomFI.App
         {
             // Below API 23 permissions are granted at install time, so there is nothing to request
             // at runtime.
-            if ((int)Build.VERSION.SdkInt < 23)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             {
                 return true;
             }

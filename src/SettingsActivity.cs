@@ -134,7 +134,7 @@ namespace com.Drabelix.ZoomFI.App
                     {
                         // On API 29 and above the service is not started from here when switching
                         // on, so enabling it only stores the preference there.
-                        if ((int) global::Android.OS.Build.VERSION.SdkInt < 29)
+                        if (global::Android.OS.Build.VERSION.SdkInt < global::Android.OS.BuildVersionCodes.Q)
                         {
                             Services.ZoomForegroundService.Start(Android.App.Application.Context);
                         }

@@ -11,7 +11,7 @@ namespace com.Drabelix.ZoomFI.App.Services
         public override void OnReceive(Context context, Intent intent)
         {
             // The watcher is restarted at boot only below API 29 and only when the app is enabled.
-            if ((int)Build.VERSION.SdkInt < 29 && LocalUtils.IsAppEnabled())
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Q && LocalUtils.IsAppEnabled())
             {
                 ZoomForegroundService.Start(context);
             }

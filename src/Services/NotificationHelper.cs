@@ -19,7 +19,7 @@ namespace com.Drabelix.ZoomFI.App.Services
         {
             // Channels exist only from Android O; older versions use the builder's channel id
             // without one.
-            if ((int)Android.OS.Build.VERSION.SdkInt < (int)Android.OS.BuildVersionCodes.O)
+            if (Android.OS.Build.VERSION.SdkInt < Android.OS.BuildVersionCodes.O)
             {
                 return;
             }

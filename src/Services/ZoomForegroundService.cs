@@ -47,7 +47,7 @@ namespace com.Drabelix.ZoomFI.App.Services
             try
             {
                 // StartForegroundService is used from API 26 up; a failure to start is logged.
-                if ((int)Build.VERSION.SdkInt > 25)
+                if (Build.VERSION.SdkInt > BuildVersionCodes.NMr1)
                 {
                     context.StartForegroundService(GetServiceIntent(context));
                 }
