@@ -74,69 +74,69 @@ namespace com.Drabelix.ZoomFI.App
 
         public static int GetRateUsCounter()
         {
-            return Preferences.Get("RateUsCounter", 0);
+            return Preferences.Get(PreferencesNames.RateUsCounter, 0);
         }
 
         public static void SetRateUsCounter(int value)
         {
-            Preferences.Set("RateUsCounter", value);
+            Preferences.Set(PreferencesNames.RateUsCounter, value);
         }
 
         public static bool GetDontDisplayUseExternalMediaPlayerTipAgain()
         {
-            return Preferences.Get("DontDisplayUseExternalMediaPlayerTipAgain", false);
+            return Preferences.Get(PreferencesNames.DontDisplayUseExternalMediaPlayerTipAgain, false);
         }
 
         public static void SetDontDisplayUseExternalMediaPlayerTipAgain()
         {
-            Preferences.Set("DontDisplayUseExternalMediaPlayerTipAgain", true);
+            Preferences.Set(PreferencesNames.DontDisplayUseExternalMediaPlayerTipAgain, true);
         }
 
         public static bool GetDontDisplayProfileInfoAgain()
         {
-            return Preferences.Get("DontDisplayProfileInfoAgain", false);
+            return Preferences.Get(PreferencesNames.DontDisplayProfileInfoAgain, false);
         }
 
         public static void SetDontDisplayProfileInfoAgain()
         {
-            Preferences.Set("DontDisplayProfileInfoAgain", true);
+            Preferences.Set(PreferencesNames.DontDisplayProfileInfoAgain, true);
         }
 
         public static bool GetDontDisplayDeprecatedAppWarningAgain()
         {
-            return Preferences.Get("DontDisplayDeprecatedAppWarningAgain", false);
+            return Preferences.Get(PreferencesNames.DontDisplayDeprecatedAppWarningAgain, false);
         }
 
         public static void SetDontDisplayDeprecatedAppWarningAgain()
         {
-            Preferences.Set("DontDisplayDeprecatedAppWarningAgain", true);
+            Preferences.Set(PreferencesNames.DontDisplayDeprecatedAppWarningAgain, true);
         }
 
         public static bool GetDontDisplayShareToTipAgain()
         {
-            return Preferences.Get("DontDisplayShareToTipAgain", false);
+            return Preferences.Get(PreferencesNames.DontDisplayShareToTipAgain, false);
         }
 
         public static void SetDontDisplayShareToTipAgain()
         {
-            Preferences.Set("DontDisplayShareToTipAgain", true);
+            Preferences.Set(PreferencesNames.DontDisplayShareToTipAgain, true);
         }
 
         public static bool StartVideoWithSound()
         {
-            return Preferences.Get("StartVideoWithSound", false);
+            return Preferences.Get(PreferencesNames.StartVideoWithSound, false);
         }
 
         public static bool IsAppEnabled()
         {
             // Defaults to true, unlike the other flags, so the app counts as enabled until the
             // setting is turned off.
-            return Preferences.Get("IsAppEnabled", true);
+            return Preferences.Get(PreferencesNames.IsAppEnabled, true);
         }
 
         public static bool DisplayDarkTheme()
         {
-            return Preferences.Get("DisplayDarkTheme", false);
+            return Preferences.Get(PreferencesNames.DisplayDarkTheme, false);
         }
 
         public static int GetAppTheme()

@@ -224,7 +224,7 @@ namespace com.Drabelix.ZoomFI.App
             // back to the UI thread.
             Task.Run(async () =>
             {
-                _disclaimerAccepted = Preferences.Get("DisclaimerAccepted", false);
+                _disclaimerAccepted = Preferences.Get(PreferencesNames.DisclaimerAccepted, false);
                 if (!_disclaimerAccepted)
                 {
                     var result = await DisplayDisclaimerDialogAsync();
@@ -289,10 +289,10 @@ namespace com.Drabelix.ZoomFI.App
                     UpdateEmptyViewVisibility();
                     HideLoadingView();
 
-                    // This warning is skipped when running under the package name shown here.
+                    // This warning is skipped when running as the deprecated app itself.
                     // While it is open, the share tip below waits so that two dialogs are never
                     // stacked.
-                    if (PackageName != "com.Drabelix.ZoomFI" && !_deprecatedZoomDialogDisplayed
+                    if (PackageName != AppUtils.DeprecatedZoomApp && !_deprecatedZoomDialogDisplayed
                         && !LocalUtils.GetDontDisplayDeprecatedAppWarningAgain() && AppUtils.IsDeprecatedZoomAppInstalled(this))
                     {
                         DisplayDeprecatedAppWarning();
@@ -578,7 +578,7 @@ namespace com.Drabelix.ZoomFI.App
                 builder.SetCancelable(false);
                 builder.SetPositiveButton(Resource.String.alert_ok, (senderDialog, args) =>
                 {
-                    Preferences.Set("DisclaimerAccepted", true);
+                    Preferences.Set(PreferencesNames.DisclaimerAccepted, true);
                     tcs.SetResult(true);
                 });
                 builder.SetNegativeButton(Resource.String.alert_cancel, (senderDialog, args) =>
@@ -610,16 +610,16 @@ namespace com.Drabelix.ZoomFI.App
             // filtered list, with its index, so the viewer can page through neighbouring items.
             if (LocalUtils.IsMultiple(bookmarkAtPosition))
             {
-                detailsIntent.PutExtra("IsMultipleBookmarkListParameter", true);
+                detailsIntent.PutExtra(BookmarksActivity.IsMultipleBookmarkListParameter, true);
                 var multiple = LocalUtils.GetMultipleBookmarks(bookmarkAtPosition, true);
-                detailsIntent.PutExtra("RootBookmark", JsonConvert.SerializeObject(bookmarkAtPosition));
-                detailsIntent.PutExtra("BookmarksListParameter", JsonConvert.SerializeObject(multiple));
+                detailsIntent.PutExtra(BookmarksActivity.RootBookmark, JsonConvert.SerializeObject(bookmarkAtPosition));
+                detailsIntent.PutExtra(BookmarksActivity.BookmarksListParameter, JsonConvert.SerializeObject(multiple));
             }
             else
             {
-                detailsIntent.PutExtra("BookmarkIndexParameter", position);
-                detailsIntent.PutExtra("IsMultipleBookmarkListParameter", false);
-                detailsIntent.PutExtra("BookmarksListParameter", JsonConvert.SerializeObject(filteredBookmarks));
+                detailsIntent.PutExtra(BookmarksActivity.BookmarkIndexParameter, position);
+                detailsIntent.PutExtra(BookmarksActivity.IsMultipleBookmarkListParameter, false);
+                detailsIntent.PutExtra(BookmarksActivity.BookmarksListParameter, JsonConvert.SerializeObject(filteredBookmarks));
             }
 
             StartActivity(detailsIntent);
@@ -645,7 +645,7 @@ namespace com.Drabelix.ZoomFI.App
                 return;
             }
             var profileActivityIntent = new Intent(this, typeof(ProfileActivity));
-            profileActivityIntent.PutExtra("ProfileUrlParameter", bookmark.ImageMetadata.ProfileUrl);
+            profileActivityIntent.PutExtra(ProfileActivity.ProfileUrlParameter, bookmark.ImageMetadata.ProfileUrl);
             StartActivity(profileActivityIntent);
         }
 

@@ -112,7 +112,7 @@ namespace com.Drabelix.ZoomFI.App
             {
                 AddPreferencesFromResource(Resource.Xml.preference);
 
-                _isAppEnabledPreference = FindPreference("IsAppEnabled");
+                _isAppEnabledPreference = FindPreference(PreferencesNames.IsAppEnabled);
                 _isAppEnabledPreference.PreferenceChange += (s, e) =>
                 {                  
                     // PreferenceChange fires before the value is stored, so NewValue is the
@@ -154,7 +154,7 @@ namespace com.Drabelix.ZoomFI.App
                     AppUtils.Purchase(OnIsPurchaseResult);
                 };
 
-                _darkThemePreference = FindPreference("DisplayDarkTheme");
+                _darkThemePreference = FindPreference(PreferencesNames.DisplayDarkTheme);
                 _darkThemePreference.PreferenceClick += (sender, args) =>
                 {
                     // Recreating reapplies the theme chosen in OnCreate; the click arrives after
@@ -162,7 +162,7 @@ namespace com.Drabelix.ZoomFI.App
                     Activity.Recreate();
                 };
 
-                _showMediaInGalleryPreference = FindPreference("ShowMediaInGallery");
+                _showMediaInGalleryPreference = FindPreference(PreferencesNames.ShowMediaInGallery);
                 _showMediaInGalleryPreference.PreferenceChange += (sender, args) =>
                 {
                     // A .nomedia file in a folder hides its media from gallery scanners, so
