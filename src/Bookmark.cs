@@ -60,8 +60,7 @@ namespace com.Drabelix.ZoomFI.App
 
                 // No video URL is passed, so migrated bookmarks always have MediaVideoUrl null and
                 // get a fresh BookmarkTime.
-                var bookmark = new Bookmark(imageMetadata, mediaUrl, mediaThumbnailUrl);
-                return bookmark;
+                return new Bookmark(imageMetadata, mediaUrl, mediaThumbnailUrl);
             }
             catch (Exception ex)
             {

@@ -69,9 +69,7 @@ namespace com.Drabelix.ZoomFI.App
 
             // Goes through the shared Instance rather than this object, so the database opened is
             // always the default "FavouritesDB".
-            var bookmarks = await GetImportDataAsync(Instance.ReadableDatabase);
-
-            return bookmarks;
+            return await GetImportDataAsync(Instance.ReadableDatabase);
         }
 
         public static async Task<IEnumerable<Bookmark>> GetImportDataAsync(SQLiteDatabase db)
@@ -114,8 +112,7 @@ namespace com.Drabelix.ZoomFI.App
                 // the provider reports as added.
                 if (favourites.Any())
                 {
-                    var addedBookmarks = await BookmarksProvider.Instance.AddBookmarksAsync(favourites);
-                    return addedBookmarks;
+                    return await BookmarksProvider.Instance.AddBookmarksAsync(favourites);
                 }
 
                 return Enumerable.Empty<Bookmark>();

@@ -143,7 +143,7 @@ namespace com.Drabelix.ZoomFI.App
 
             _recyclerView = FindViewById<RecyclerView>(Resource.Id.list_activity_recycler_view);
             // Grid mode uses SpanCount columns. List mode uses a single-column linear layout.
-            _layoutManager = _inGridView ? new GridLayoutManager(this, SpanCount) : (RecyclerView.LayoutManager)new LinearLayoutManager(this);
+            _layoutManager = _inGridView ? new GridLayoutManager(this, SpanCount) : new LinearLayoutManager(this);
             _recyclerView.SetLayoutManager(_layoutManager);
 
             _emptyView = FindViewById<TextView>(Android.Resource.Id.Empty);
@@ -794,12 +794,11 @@ namespace com.Drabelix.ZoomFI.App
             // still raises QueryTextChange, which reapplies the filter.
             if (_stateSearchTerm != null)
             {
-                var query = _stateSearchTerm;
                 if (SdkUtils.HasIceCreamSandwich())
                 {
                     _searchMenuItem.ExpandActionView();
                 }
-                _searchView.SetQuery(query, false);
+                _searchView.SetQuery(_stateSearchTerm, false);
             }
 
             return true;
@@ -1113,7 +1112,7 @@ namespace com.Drabelix.ZoomFI.App
 
             // Receivers may read the shared URIs only because of this read grant.
             shareIntent.AddFlags(ActivityFlags.GrantReadUriPermission);
-            shareIntent.PutParcelableArrayListExtra(Intent.ExtraStream, (IList<IParcelable>)filesToShare);
+            shareIntent.PutParcelableArrayListExtra(Intent.ExtraStream, filesToShare);
 
             StartActivity(shareIntent);
         }
@@ -1702,8 +1701,7 @@ namespace com.Drabelix.ZoomFI.App
             {
                 get
                 {
-                    var tmpItems = FilteredData;
-                    return tmpItems == null ? 0 : tmpItems.Count();
+                    return FilteredData == null ? 0 : FilteredData.Count();
                 }
             }
 
@@ -1759,7 +1757,6 @@ namespace com.Drabelix.ZoomFI.App
             public bool OnQueryTextChange(string newText)
             {
                 _lastSearchTerm = newText;
-                List<Bookmark> allProjects;
                 // An empty query restores the full list, sorted newest first, and resets
                 // FilteredData.
                 if (string.IsNullOrEmpty(newText))
@@ -1785,10 +1782,9 @@ namespace com.Drabelix.ZoomFI.App
                         results.Add(info);
                     }
                 }
-                allProjects = results;
 
                 FilteredData.Clear();
-                foreach (var b in allProjects)
+                foreach (var b in results)
                 {
                     var contentItem = new ContentItem() { Bookmark = b };
                     FilteredData.Add(contentItem);

@@ -491,9 +491,7 @@ namespace com.Drabelix.ZoomFI.App
 				}
 
 				var newBookmark = new Bookmark(_bookmark.ImageMetadata, _bookmark.MediaUrl, _bookmark.MediaThumbnailUrl, _bookmark.MediaVideoUrl);
-				var bookmarks = BookmarksProvider.Instance.AddBookmarksAsync(newBookmark).Result;
-
-				return bookmarks;
+				return BookmarksProvider.Instance.AddBookmarksAsync(newBookmark).Result;
 			}
 
 			return BookmarksProvider.Instance.DeleteBookmarksAsync(new List<Bookmark> {_bookmark}, true).Result;

@@ -174,7 +174,7 @@ namespace com.Drabelix.ZoomFI.App
                     // Download runs off the UI thread; the continuation uses the scheduler
                     // captured here, which is the UI thread only because InstantiateItem is called
                     // on it.
-                    Task<Bitmap>.Run(async () => bookmarkExtended.Bitmap = await CommonUtils.GetImageBitmapFromUrlAsync(url)).ContinueWith(t =>
+                    Task.Run(async () => bookmarkExtended.Bitmap = await CommonUtils.GetImageBitmapFromUrlAsync(url)).ContinueWith(t =>
                     {
                         loadingView.Visibility = ViewStates.Gone;
 

@@ -176,9 +176,7 @@ public class ImageMetadata
 
         try
         {
-            string value = await DownloadStringAsync(urlAddress);
-
-            var content = value;
+            var content = await DownloadStringAsync(urlAddress);
             var addedAttributes = new HashSet<string>();
             var attributes = GetAttributes(content);
 
@@ -187,55 +185,54 @@ public class ImageMetadata
             {
                 if (!addedAttributes.Contains(name))
                 {
-                    var attrValue = attributeValue;
                     if (name.Equals(IMAGE_URL_METADATA_KEY, StringComparison.OrdinalIgnoreCase))
                     {
-                        imageMetadata.Url = attrValue;
+                        imageMetadata.Url = attributeValue;
                     }
                     else if (name.Equals(USER_URL_METADATA_KEY, StringComparison.OrdinalIgnoreCase))
                     {
-                        imageMetadata.UserUrl = attrValue;
+                        imageMetadata.UserUrl = attributeValue;
                     }
                     else if (name.Equals(TITLE_METADATA_KEY, StringComparison.OrdinalIgnoreCase))
                     {
-                        imageMetadata.Title = attrValue;
+                        imageMetadata.Title = attributeValue;
                     }
                     else if (name.Equals(DESCRIPTION_METADATA_KEY, StringComparison.OrdinalIgnoreCase))
                     {
-                        imageMetadata.Description = attrValue;
+                        imageMetadata.Description = attributeValue;
                     }
                     else if (name.Equals(CONTENT_TYPE_METADATA_KEY, StringComparison.OrdinalIgnoreCase))
                     {
-                        imageMetadata.ContentType = attrValue;
+                        imageMetadata.ContentType = attributeValue;
                     }
                     else if (name.Equals(MEDIUM_METADATA_KEY, StringComparison.OrdinalIgnoreCase))
                     {
-                        imageMetadata.MediumType = attrValue;
+                        imageMetadata.MediumType = attributeValue;
                     }
                     else if (name.Equals(VIDEO_URL_METADATA_KEY, StringComparison.OrdinalIgnoreCase))
                     {
-                        imageMetadata.VideoUrl = attrValue;
+                        imageMetadata.VideoUrl = attributeValue;
                     }
                     else if (name.Equals(SECURE_VIDEO_URL_METADATA_KEY, StringComparison.OrdinalIgnoreCase))
                     {
-                        imageMetadata.SecureVideoUrl = attrValue;
+                        imageMetadata.SecureVideoUrl = attributeValue;
                     }
                     else if (name.Equals(VIDEO_TYPE_METADATA_KEY, StringComparison.OrdinalIgnoreCase))
                     {
-                        imageMetadata.VideoType = attrValue;
+                        imageMetadata.VideoType = attributeValue;
                     }
                     else if (name.Equals(VIDEO_HEIGHT_METADATA_KEY, StringComparison.OrdinalIgnoreCase))
                     {
                         // A size that does not parse leaves the field at 0, which makes
                         // HasVideoDimensions false.
-                        if (int.TryParse(attrValue, out var videoHeight))
+                        if (int.TryParse(attributeValue, out var videoHeight))
                         {
                             imageMetadata.VideoHeight = videoHeight;
                         }
                     }
                     else if (name.Equals(VIDEO_WIDTH_METADATA_KEY, StringComparison.OrdinalIgnoreCase))
                     {
-                        if (int.TryParse(attrValue, out var videoWidth))
+                        if (int.TryParse(attributeValue, out var videoWidth))
                         {
                             imageMetadata.VideoWidth = videoWidth;
                         }
@@ -431,14 +428,12 @@ public class ImageMetadata
     {
         try
         {
-            var value = _webClient.DownloadString(urlAddress);
-            return Task.FromResult(value);
+            return Task.FromResult(_webClient.DownloadString(urlAddress));
         }
         catch
         {
             _webClient = new WebClient();
-            var value = _webClient.DownloadString(urlAddress);
-            return Task.FromResult(value);
+            return Task.FromResult(_webClient.DownloadString(urlAddress));
         }
     }
 
@@ -472,8 +467,7 @@ public class ImageMetadata
 
     private static string ParseImageUrlFromDivStyle(string htmlLine)
     {
-        var outputPattern = IMAGE_URL_DIV_STYLE_PATTERN;
-        return ProcessPattern(outputPattern, htmlLine);
+        return ProcessPattern(IMAGE_URL_DIV_STYLE_PATTERN, htmlLine);
     }
 
     private static string ProcessPattern(string outputPattern, string htmlLine)
