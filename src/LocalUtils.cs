@@ -206,14 +206,14 @@ namespace com.Drabelix.ZoomFI.App
         public static void ViewOnInstagram(Context context, Bookmark bookmark)
         {
             var uri = Android.Net.Uri.Parse(bookmark.ImageMetadata.OriginalPostUrl);
-            var like = new Intent(Intent.ActionView, uri);
+            var intent = new Intent(Intent.ActionView, uri);
 
             // Targets the official app first; if it is not installed the post opens in any app
             // that handles the link.
-            like.SetPackage("com.instagram.android");
+            intent.SetPackage("com.instagram.android");
             try
             {
-                context.StartActivity(like);
+                context.StartActivity(intent);
             }
             catch (ActivityNotFoundException)
             {

@@ -976,10 +976,10 @@ namespace com.Drabelix.ZoomFI.App
 
         private void OpenPasteProfileUrlDialog()
         {
-            var middleInterestInputView = LayoutInflater.Inflate(Resource.Layout.dialog_paste_profile_url, null);
+            var pasteUrlView = LayoutInflater.Inflate(Resource.Layout.dialog_paste_profile_url, null);
             var builder = new Android.Support.V7.App.AlertDialog.Builder(this);
-            builder.SetView(middleInterestInputView);
-            var editText = middleInterestInputView.FindViewById<EditText>(Android.Resource.Id.Edit);
+            builder.SetView(pasteUrlView);
+            var editText = pasteUrlView.FindViewById<EditText>(Android.Resource.Id.Edit);
             builder.SetCancelable(true).
                 SetPositiveButton(Android.Resource.String.Ok, async (b, e) =>
                 {
@@ -1417,18 +1417,18 @@ namespace com.Drabelix.ZoomFI.App
             public List<ContentItem> GetSelectedListItems(int position = -1)
             {
                 var indexes = position == -1 ? GetSelectedIndexes() : new List<int>() { position };
-                var listItem = new List<ContentItem>();
+                var listItems = new List<ContentItem>();
                 foreach (var index in indexes)
                 {
                     var item = ElementAt(index);
-                    var bookmark = item.GetListItemType() == ListItem.TypeHeader ? null : item;
-                    if (bookmark != null)
+                    var contentItem = item.GetListItemType() == ListItem.TypeHeader ? null : item;
+                    if (contentItem != null)
                     {
-                        listItem.Add(bookmark as ContentItem);
+                        listItems.Add(contentItem as ContentItem);
                     }
                 }
 
-                return listItem;
+                return listItems;
             }
 
             /// <summary>
@@ -1584,14 +1584,14 @@ namespace com.Drabelix.ZoomFI.App
                         viewHolder.UserName.Text = bookmark.ImageMetadata.UserName;
                         // Index of the first case-insensitive match of the search term in the user
                         // name, or -1 when no term is set or nothing matches.
-                        var maxQueryLength = IndexOfSearchQuery(bookmark.ImageMetadata.UserName);
-                        if (maxQueryLength != -1)
+                        var searchTermIndex = IndexOfSearchQuery(bookmark.ImageMetadata.UserName);
+                        if (searchTermIndex != -1)
                         {
                             var searchTermFormat = new TextAppearanceSpan(Application.Context, LocalUtils.DisplayDarkTheme() ? Resource.Style.TextAppearanceMediumBoldGrayColor : Resource.Style.TextAppearanceMediumBoldBlackColor);
                             var word = new SpannableString(bookmark.ImageMetadata.UserName);
                             // The span covers the matched term. For example, user "annamaria" with
                             // term "mar" gives the span [4, 7).
-                            word.SetSpan(searchTermFormat, maxQueryLength, maxQueryLength + _lastSearchTerm.Length, 0);
+                            word.SetSpan(searchTermFormat, searchTermIndex, searchTermIndex + _lastSearchTerm.Length, 0);
                             viewHolder.UserName.TextFormatted = word;
                         }
 

@@ -229,21 +229,21 @@ namespace com.Drabelix.ZoomFI.App
                 var frame = new FrameLayout(Activity);
                 // Inflated into a throwaway FrameLayout so the layout's root parameters apply; the
                 // returned view is that frame, which holds the checkbox dialog.
-                var dialog = LayoutInflater.Inflate(Resource.Layout.checkbox_dialog, frame);
+                var dialogView = LayoutInflater.Inflate(Resource.Layout.checkbox_dialog, frame);
                 var builder = new AlertDialog.Builder(Activity, Resource.Style.DialogTipTheme);
 
                 // Message label
-                var labelMessage = (TextView)dialog.FindViewById(Android.Resource.Id.Text1);
+                var labelMessage = (TextView)dialogView.FindViewById(Android.Resource.Id.Text1);
                 labelMessage.SetText(Resource.String.save_to_gallery_tip_text);
                 labelMessage.SetTextColor(Color.Black);
 
                 // Hide do not show field
-                var dontShowAgain = (CheckBox)dialog.FindViewById(Resource.Id.dontShowCheckbox);
+                var dontShowAgain = (CheckBox)dialogView.FindViewById(Resource.Id.dontShowCheckbox);
                 // The checkbox from the shared layout is hidden, so this tip has no "don't show
                 // again" option.
                 dontShowAgain.Visibility = ViewStates.Gone;
 
-                builder.SetView(dialog);
+                builder.SetView(dialogView);
                 builder.SetIcon(Resource.Drawable.ic_launcher);
                 builder.SetTitle(Resource.String.tip_message_caption);
                 // Not cancelable, so the dialog only closes through OK and the flag is always

@@ -176,12 +176,12 @@ namespace com.Drabelix.ZoomFI.App
 			_downloadCompletedBroadcastReceiver.DownloadCompleted += () =>
 			{
 				var bookmarkExtended = GetCurrentBookmarkExtended();
-				var sourceFileUri = LocalUtils.GetImageFullFileName(bookmarkExtended.Bookmark);
+				var sourceFile = LocalUtils.GetImageFullFileName(bookmarkExtended.Bookmark);
 				var targetFile = LocalUtils.GetThumbnailFullFileName(bookmarkExtended.Bookmark);
 
-				if (File.Exists(sourceFileUri) && !File.Exists(targetFile))
+				if (File.Exists(sourceFile) && !File.Exists(targetFile))
 				{
-					var loadedBitmap = BitmapFactory.DecodeFile(sourceFileUri);
+					var loadedBitmap = BitmapFactory.DecodeFile(sourceFile);
 					CommonUtils.SaveThumbnail(loadedBitmap, targetFile);
 				}
 			};
@@ -406,13 +406,13 @@ namespace com.Drabelix.ZoomFI.App
 
 		private void RefreshButtonsLocation()
 		{
-			RelativeLayout.LayoutParams buttonslLayoutParams;
+			RelativeLayout.LayoutParams buttonsLayoutParams;
 			var mediaPlayerLayoutParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
 
 			if (Resources.Configuration.Orientation == Android.Content.Res.Orientation.Landscape)
 			{
-				buttonslLayoutParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.MatchParent);
-				buttonslLayoutParams.AddRule(LayoutRules.AlignParentEnd);
+				buttonsLayoutParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.MatchParent);
+				buttonsLayoutParams.AddRule(LayoutRules.AlignParentEnd);
 
 				_buttonsView.Orientation = Android.Widget.Orientation.Vertical;
 
@@ -429,8 +429,8 @@ namespace com.Drabelix.ZoomFI.App
 			}
 			else
 			{
-				buttonslLayoutParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
-				buttonslLayoutParams.AddRule(LayoutRules.AlignParentBottom);
+				buttonsLayoutParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
+				buttonsLayoutParams.AddRule(LayoutRules.AlignParentBottom);
 
 				_buttonsView.Orientation = Android.Widget.Orientation.Horizontal;
 
@@ -445,7 +445,7 @@ namespace com.Drabelix.ZoomFI.App
 			}
 
 			_buttonsView.SetPadding(0, 0, 0, CommonUtils.GetSoftKeyNavigationBarHeight(this));
-			_buttonsView.LayoutParameters = buttonslLayoutParams;
+			_buttonsView.LayoutParameters = buttonsLayoutParams;
 			_mediaPlayerLayout.LayoutParameters = mediaPlayerLayoutParams;
 		}
 
@@ -540,11 +540,11 @@ namespace com.Drabelix.ZoomFI.App
 
 			UpdatePositionInCollectionView(e.Position);
 
-			var bookmark = _bookmarks[e.Position];
-			_mediaPlayerLayout.Visibility = bookmark.Bookmark.ImageMetadata.IsVideo ? ViewStates.Visible : ViewStates.Gone;
+			var bookmarkExtended = _bookmarks[e.Position];
+			_mediaPlayerLayout.Visibility = bookmarkExtended.Bookmark.ImageMetadata.IsVideo ? ViewStates.Visible : ViewStates.Gone;
 
-			_rotateLeftButton.Visibility = bookmark.Bookmark.ImageMetadata.IsVideo ? ViewStates.Invisible : ViewStates.Visible;
-			_rotateRightButton.Visibility = bookmark.Bookmark.ImageMetadata.IsVideo ? ViewStates.Invisible : ViewStates.Visible;
+			_rotateLeftButton.Visibility = bookmarkExtended.Bookmark.ImageMetadata.IsVideo ? ViewStates.Invisible : ViewStates.Visible;
+			_rotateRightButton.Visibility = bookmarkExtended.Bookmark.ImageMetadata.IsVideo ? ViewStates.Invisible : ViewStates.Visible;
 		}
 
 		private BookmarkExtended GetCurrentBookmarkExtended()
