@@ -191,8 +191,8 @@ namespace com.Drabelix.ZoomFI.App
             try
             {
                 fileName = url.Substring(url.LastIndexOf("/") + 1);
-                // A URL without '?' makes LastIndexOf return -1 and Substring throw, so such URLs,
-                // and null ones, end up returning null.
+                // A URL without '?' makes LastIndexOf return -1 and Substring throw, so such URLs
+                // keep the text after the last '/'; null ones return null.
                 fileName = fileName.Substring(0, fileName.LastIndexOf("?"));
             }
             catch (Exception)
